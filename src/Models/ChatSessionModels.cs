@@ -41,3 +41,14 @@ public sealed record ClientCampaignRoom(
     [property: System.Text.Json.Serialization.JsonPropertyName("backgroundImageUrl")] string BackgroundImageUrl,
     [property: System.Text.Json.Serialization.JsonPropertyName("isCurrent")] bool IsCurrent,
     [property: System.Text.Json.Serialization.JsonPropertyName("isAccessible")] bool IsAccessible);
+
+/// <summary>
+/// A guest trial carries its own run and chat; RemainingMessages counts down from MessageLimit.
+/// </summary>
+public sealed record ClientTrial(
+    [property: System.Text.Json.Serialization.JsonPropertyName("trialToken")] string TrialToken,
+    [property: System.Text.Json.Serialization.JsonPropertyName("run")] ClientCampaignRun Run,
+    [property: System.Text.Json.Serialization.JsonPropertyName("chat")] ClientChat Chat,
+    [property: System.Text.Json.Serialization.JsonPropertyName("remainingMessages")] int RemainingMessages,
+    [property: System.Text.Json.Serialization.JsonPropertyName("messageLimit")] int MessageLimit,
+    [property: System.Text.Json.Serialization.JsonPropertyName("requiresRegistration")] bool RequiresRegistration);
