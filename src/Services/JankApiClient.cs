@@ -67,7 +67,9 @@ public sealed class JankApiClient : IDisposable
         if (string.IsNullOrWhiteSpace(pathOrUrl))
             return new Uri(BaseUri, "/");
 
-        return Uri.TryCreate(pathOrUrl, UriKind.Absolute, out var absoluteUri)
+        // On Unix a rooted path such as "/media/a.png" parses as an absolute file URI, so it is
+        // kept relative.
+        return !pathOrUrl.StartsWith('/') && Uri.TryCreate(pathOrUrl, UriKind.Absolute, out var absoluteUri)
             ? absoluteUri
             : new Uri(BaseUri, pathOrUrl);
     }
