@@ -293,8 +293,9 @@ public partial class MainWindow : Window
             MinHeight = 38
         };
         // Every Render rebuilds this TextBox, so the draft is mirrored into a field to survive
-        // re-renders.
-        tokenInput.TextChanged += (_, _) => apiTokenDraft = tokenInput.Text ?? "";
+        // re-renders. TextChanging fires at once; TextChanged is posted, so a rebuilt box would
+        // write its stale text back over a draft that Clear has emptied in the meantime.
+        tokenInput.TextChanging += (_, _) => apiTokenDraft = tokenInput.Text ?? "";
         card.Children.Add(tokenInput);
         card.Children.Add(new StackPanel
         {

@@ -1,4 +1,7 @@
+using System.Text.Json;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
@@ -38,20 +41,36 @@ public sealed class ClientWindow : IAsyncDisposable
         .Where(block => block.FindLogicalAncestorOfType<Button>() is null);
     public IEnumerable<string> Texts => TextBlocks.Select(block => block.Text ?? "");
 
-    /// <summary>The status line: the first text under the header.</summary>
-    public string Status => Texts.Skip(2).First();
+    /// <summary>The header's title and subtitle, then in the guest and account view the status line.</summary>
+    public string Title => Texts.First();
+    public string Subtitle => Texts.ElementAt(1);
+    public string Status => Texts.ElementAt(2);
+
+    public TextBox ChatInput => Window.GetLogicalDescendants().OfType<TextBox>().Single(box => box.PasswordChar == default);
+    public TextBox TokenInput => Window.GetLogicalDescendants().OfType<TextBox>().Single(box => box.PasswordChar == '*');
+    public IEnumerable<string> RoomButtons => Window.GetLogicalDescendants().OfType<Button>()
+        .Select(button => button.Content as string ?? "").Where(text => text.StartsWith("Go "));
+    public IEnumerable<Image> Images => Window.GetLogicalDescendants().OfType<Image>();
+
+    /// <summary>A value of client-state.json, null when the file or the value is missing.</summary>
+    public string? Saved(string name)
+        => File.Exists(StateFile) && JsonDocument.Parse(File.ReadAllText(StateFile)).RootElement.TryGetProperty(name, out var value)
+            ? value.GetString()
+            : null;
 
     public string? TextAfter(string text) => Texts.SkipWhile(value => value != text).Skip(1).FirstOrDefault();
 
     /// <summary>
     /// Waits until no request is running: while one runs, every button is disabled.
     /// </summary>
-    public async Task IdleAsync()
+    public Task IdleAsync() => WaitAsync(() => Buttons("Refresh").Any() && Buttons("Refresh").All(button => button.IsEnabled));
+
+    public async Task WaitAsync(Func<bool> condition)
     {
         for (int i = 0; i < 500; i++)
         {
             Dispatcher.UIThread.RunJobs();
-            if (Status != "Starting client..." && Buttons("Refresh").All(button => button.IsEnabled))
+            if (condition())
             {
                 return;
             }
@@ -59,7 +78,7 @@ public sealed class ClientWindow : IAsyncDisposable
             await Task.Delay(20);
         }
 
-        throw new TimeoutException("The client stayed busy.");
+        throw new TimeoutException("The window did not get there.");
     }
 
     public IEnumerable<Button> Buttons(string text)
@@ -71,6 +90,28 @@ public sealed class ClientWindow : IAsyncDisposable
         Assert.True(button.IsEffectivelyEnabled, $"'{text}' is disabled.");
         button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         await IdleAsync();
+    }
+
+    public void Type(TextBox box, string text)
+    {
+        Assert.True(box.IsEffectivelyEnabled, "The text box is disabled.");
+        box.Focus();
+        Window.KeyTextInput(text);
+    }
+
+    /// <summary>Types a message into the chat and sends it with Enter, or with the Send button.</summary>
+    public async Task SendAsync(string text, bool withEnter = true)
+    {
+        Type(ChatInput, text);
+        if (withEnter)
+        {
+            Window.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, "\r");
+            await IdleAsync();
+        }
+        else
+        {
+            await ClickAsync("Send");
+        }
     }
 
     public async ValueTask DisposeAsync()
