@@ -32,6 +32,11 @@ public class TrialTests
         Assert.False(client.Buttons("Send").Single().IsEnabled);
         await client.ClickAsync("Back");
         Assert.Equal("0/3 trial messages left", client.TextAfter("The Drowned Lighthouse"));
+
+        // Starting again passes the saved trial token along, so the limit stays spent.
+        await client.ClickAsync("Start Trial", 1);
+        Assert.Equal("Starport Nine", client.Title);
+        Assert.False(client.ChatInput.IsEnabled);
     }
 
     [AvaloniaFact]
