@@ -37,9 +37,8 @@ public sealed class ClientWindow : IAsyncDisposable
     }
 
     /// <summary>The texts shown, button labels left out.</summary>
-    public IEnumerable<TextBlock> TextBlocks => Window.GetLogicalDescendants().OfType<TextBlock>()
-        .Where(block => block.FindLogicalAncestorOfType<Button>() is null);
-    public IEnumerable<string> Texts => TextBlocks.Select(block => block.Text ?? "");
+    public IEnumerable<string> Texts => Window.GetLogicalDescendants().OfType<TextBlock>()
+        .Where(block => block.FindLogicalAncestorOfType<Button>() is null).Select(block => block.Text ?? "");
 
     /// <summary>The header's title and subtitle, then in the guest and account view the status line.</summary>
     public string Title => Texts.First();
@@ -114,9 +113,9 @@ public sealed class ClientWindow : IAsyncDisposable
         }
     }
 
-    public async ValueTask DisposeAsync()
+    public ValueTask DisposeAsync()
     {
         Window.Close();
-        await Task.Delay(1);
+        return ValueTask.CompletedTask;
     }
 }
