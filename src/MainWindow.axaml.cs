@@ -114,11 +114,13 @@ public partial class MainWindow : Window
             : "Guest session ready.";
         if (!string.IsNullOrWhiteSpace(savedTrialToken))
         {
+            // Only the server's refusal drops the saved trial; a lost connection, a timeout or a
+            // closed window leaves it saved.
             try
             {
                 SetActiveTrial(await api.ResumeTrialAsync(savedTrialToken!, token));
             }
-            catch
+            catch (InvalidOperationException)
             {
                 savedTrialToken = null;
                 await SaveClientStateAsync(token);
@@ -1015,7 +1017,12 @@ public partial class MainWindow : Window
                     // The stream is rewound so the bitmap decodes from the first downloaded byte.
                     memory.Position = 0;
                     bitmap = new Bitmap(memory);
-                    imageCache[imageUrl] = bitmap;
+                    // A load of the same URL that finished first keeps its bitmap in the cache.
+                    if (!imageCache.TryAdd(imageUrl, bitmap))
+                    {
+                        bitmap.Dispose();
+                        bitmap = imageCache[imageUrl];
+                    }
                 }
             }
 

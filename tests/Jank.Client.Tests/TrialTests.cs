@@ -1,3 +1,5 @@
+using System.Net;
+using System.Text;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media.Imaging;
 using Xunit;
@@ -81,6 +83,36 @@ public class TrialTests
         await using var third = await ClientWindow.OpenAsync(StubServer.Guest.Value.BaseUrl, configFolder);
         Assert.Equal("Guest session ready.", third.Status);
         Assert.Null(third.Saved("trialToken"));
+    }
+
+    [AvaloniaFact]
+    public async Task Restart_keeps_the_saved_trial_when_its_resume_is_cut_off()
+    {
+        // A server that answers the guest start but drops the connection on the trial resume.
+        string baseUrl = "http://127.0.0.1:" + StubServer.FreePort();
+        using var server = new HttpListener { Prefixes = { baseUrl + "/" } };
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                HttpListenerContext context = await server.GetContextAsync();
+                if (context.Request.HttpMethod == "POST")
+                {
+                    context.Response.Abort();
+                    continue;
+                }
+
+                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(context.Request.Url!.AbsolutePath.EndsWith("session") ? "{}" : "[]"));
+                context.Response.Close();
+            }
+        });
+        string configFolder = Directory.CreateTempSubdirectory("jank-client-").FullName;
+        Directory.CreateDirectory(Path.Combine(configFolder, "Jank AI"));
+        File.WriteAllText(Path.Combine(configFolder, "Jank AI", "client-state.json"), """{ "trialToken": "trial_saved_earlier" }""");
+
+        await using var client = await ClientWindow.OpenAsync(baseUrl, configFolder);
+        Assert.Equal("trial_saved_earlier", client.Saved("trialToken"));
     }
 
     [AvaloniaFact]
