@@ -284,7 +284,7 @@ public partial class MainWindow : Window
                 ? "Using a saved API token for account characters and chats."
                 : "Paste a token from the website API page to load your account characters in the native client.",
             Foreground = Brush.Parse("#9AA4B2"),
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap
+            TextWrapping = TextWrapping.Wrap
         });
         var tokenInput = new TextBox
         {
@@ -418,7 +418,7 @@ public partial class MainWindow : Window
         Foreground = Brushes.White,
         FontSize = 17,
         FontWeight = FontWeight.SemiBold,
-        TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+        TextWrapping = TextWrapping.Wrap,
         MaxHeight = 50
     };
 
@@ -427,7 +427,7 @@ public partial class MainWindow : Window
         Text = text,
         Foreground = Brush.Parse("#AAB2BF"),
         FontSize = 13,
-        TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+        TextWrapping = TextWrapping.Wrap,
         MaxHeight = 42
     };
 
@@ -468,7 +468,7 @@ public partial class MainWindow : Window
         var image = new Image
         {
             Height = height,
-            Stretch = Avalonia.Media.Stretch.UniformToFill,
+            Stretch = Stretch.UniformToFill,
             ClipToBounds = true
         };
         panel.Children.Add(image);
@@ -500,7 +500,7 @@ public partial class MainWindow : Window
         {
             var background = new Image
             {
-                Stretch = Avalonia.Media.Stretch.UniformToFill,
+                Stretch = Stretch.UniformToFill,
                 Opacity = 0.9
             };
             art.Children.Add(background);
@@ -530,7 +530,7 @@ public partial class MainWindow : Window
         {
             Text = roomSummary,
             Foreground = Brush.Parse("#ABB3C2"),
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+            TextWrapping = TextWrapping.Wrap,
             MaxHeight = 54,
             Margin = new Thickness(16, 0, 16, 14)
         });
@@ -596,7 +596,7 @@ public partial class MainWindow : Window
                     {
                         Text = character.Name,
                         Foreground = Brushes.White,
-                        TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+                        TextWrapping = TextWrapping.Wrap,
                         HorizontalAlignment = HorizontalAlignment.Center,
                         VerticalAlignment = VerticalAlignment.Center
                     }
@@ -608,7 +608,7 @@ public partial class MainWindow : Window
             {
                 Width = 230,
                 MaxHeight = 520,
-                Stretch = Avalonia.Media.Stretch.Uniform,
+                Stretch = Stretch.Uniform,
                 VerticalAlignment = VerticalAlignment.Bottom
             };
             layer.Children.Add(image);
@@ -636,7 +636,7 @@ public partial class MainWindow : Window
             var image = new Image
             {
                 Width = Math.Clamp(120 * Math.Max(prop.Scale, 0.3d), 60, 260),
-                Stretch = Avalonia.Media.Stretch.Uniform,
+                Stretch = Stretch.Uniform,
                 Opacity = 0.95
             };
             // Percent positions map onto a fixed 750×450 area regardless of the panel's real size.
@@ -730,7 +730,7 @@ public partial class MainWindow : Window
             {
                 Text = message.Content,
                 Foreground = Brushes.White,
-                TextWrapping = Avalonia.Media.TextWrapping.Wrap
+                TextWrapping = TextWrapping.Wrap
             }
         });
         return panel;
