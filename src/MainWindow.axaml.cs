@@ -708,22 +708,22 @@ public partial class MainWindow : Window
     {
         // Role matching ignores case. Any role other than "user" is drawn left-aligned with the
         // "AI" fallback name.
-        bool user = string.Equals(message.Role, "user", StringComparison.OrdinalIgnoreCase);
+        bool isUserMessage = string.Equals(message.Role, "user", StringComparison.OrdinalIgnoreCase);
         var panel = new StackPanel
         {
-            HorizontalAlignment = user ? HorizontalAlignment.Right : HorizontalAlignment.Left,
+            HorizontalAlignment = isUserMessage ? HorizontalAlignment.Right : HorizontalAlignment.Left,
             MaxWidth = 430,
             Spacing = 4
         };
         panel.Children.Add(new TextBlock
         {
-            Text = message.SpeakerName ?? (user ? "You" : "AI"),
+            Text = message.SpeakerName ?? (isUserMessage ? "You" : "AI"),
             Foreground = Brush.Parse("#8F98A8"),
             FontSize = 12
         });
         panel.Children.Add(new Border
         {
-            Background = user ? Brush.Parse("#31598F") : Brush.Parse("#242B38"),
+            Background = isUserMessage ? Brush.Parse("#31598F") : Brush.Parse("#242B38"),
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(12, 9),
             Child = new TextBlock
