@@ -1010,8 +1010,7 @@ public partial class MainWindow : Window
             // URL is rendered.
             if (!imageCache.TryGetValue(imageUrl, out Bitmap? bitmap))
             {
-                var memory = new MemoryStream();
-                await using (memory)
+                await using (var memory = new MemoryStream())
                 {
                     await api.StreamImageAsync(imageUrl, async stream => await stream.CopyToAsync(memory, disposeCts.Token), disposeCts.Token);
                     // The stream is rewound so the bitmap decodes from the first downloaded byte.
