@@ -118,7 +118,7 @@ public partial class MainWindow : Window
             // closed window leaves it saved.
             try
             {
-                SetActiveTrial(await api.ResumeTrialAsync(savedTrialToken!, token));
+                SetActiveTrial(await api.ResumeTrialAsync(savedTrialToken, token));
             }
             catch (InvalidOperationException)
             {
